@@ -547,10 +547,11 @@ namespace Anwesend.Launcher
     public static class Config
     {
         public const string Version = "0.2.3";
-        public const string BaseUrl = "https://updates.example/game-updates";
+        // The environment variables point the launcher at another update server and its key.
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("ANWESEND_BASE_URL") ?? "https://updates.example/game-updates";
         public const string Product = "anwesend";
         public const string DefaultChannel = "dev";
-        public const string PublicKeyX = "7X_aDdqTSrj54O_QOAqmCRTvOcMPlTKADLVKRvpWiPc";
-        public const string PublicKeyY = "X2Ny03FezqKoUrynlal3lC_qXx8Zj_aiMKdZZC3dqKA";
+        public static readonly string PublicKeyX = Environment.GetEnvironmentVariable("ANWESEND_PUBLIC_KEY_X") ?? "7X_aDdqTSrj54O_QOAqmCRTvOcMPlTKADLVKRvpWiPc";
+        public static readonly string PublicKeyY = Environment.GetEnvironmentVariable("ANWESEND_PUBLIC_KEY_Y") ?? "X2Ny03FezqKoUrynlal3lC_qXx8Zj_aiMKdZZC3dqKA";
     }
 }

@@ -74,7 +74,7 @@ namespace Anwesend.Launcher
             var art = (Dictionary<string, object>)remote["artifact"];
             string url = (string)art["url"];
             // Only accept downloads from the update bucket.
-            if (!url.StartsWith("https://quabenex.example/game-updates/", StringComparison.Ordinal)) return null;
+            if (!url.StartsWith(Config.BaseUrl + "/", StringComparison.Ordinal)) return null;
             status("Neuer Launcher " + remote["version"] + " wird geladen ...");
             byte[] zipData;
             using (var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromMinutes(5) })

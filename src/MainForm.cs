@@ -408,8 +408,19 @@ namespace Anwesend.Launcher {
             // read here directly because the timer no longer polls.
             if (view == View.Play && snapshot.Contains("server")) { SetView(View.Server); srv = host != null ? host.Read() : srv; Refresh(); }
             using (var bmp = new Bitmap(Width, Height))
-            { DrawToBitmap(bmp, new Rectangle(0, 0, Width, Height)); bmp.Save(snapshot); }
+            { DrawToBitmap(bmp, new Rectangle(0, 0, Width, Height)); DrawControls(bmp); bmp.Save(snapshot); }
             Close();
+        }
+
+        // Mono's DrawToBitmap paints the form alone, at the bitmap's origin; .NET's already holds the controls.
+        void DrawControls(Bitmap bmp) {
+            if (Type.GetType("Mono.Runtime") == null) return;
+            using (var g = Graphics.FromImage(bmp))
+                foreach (Control c in Controls.Cast<Control>().Where(c => c.Visible).Reverse())
+                    using (var part = new Bitmap(c.Width, c.Height)) {
+                        c.DrawToBitmap(part, new Rectangle(0, 0, c.Width, c.Height));
+                        g.DrawImage(part, c.Left, c.Top);
+                    }
         }
 
         void MainAction() {
