@@ -416,7 +416,7 @@ namespace Anwesend.Launcher {
         void DrawControls(Bitmap bmp) {
             if (Type.GetType("Mono.Runtime") == null) return;
             using (var g = Graphics.FromImage(bmp))
-                foreach (Control c in Controls.Cast<Control>().Where(c => c.Visible).Reverse())
+                foreach (Control c in Controls.Cast<Control>().Where(k => k.Visible).Reverse())
                     using (var part = new Bitmap(c.Width, c.Height)) {
                         c.DrawToBitmap(part, new Rectangle(0, 0, c.Width, c.Height));
                         g.DrawImage(part, c.Left, c.Top);

@@ -1,5 +1,5 @@
 // Stand-in for the game ANWESEND_UE.exe, which is not part of this project (built with Mono's mcs by
-// stubs/up.sh; the sample releases carry it as ANWESEND.exe and ANWESEND_UE/Binaries/Win64/ANWESEND_UE.exe).
+// stubs/up.sh; the sample releases carry it as ANWESEND_UE.exe (the start exe) and ANWESEND_UE/Binaries/Win64/ANWESEND_UE.exe).
 // Started by "Spielen" it writes the arguments it got to ANWESEND_UE/Saved/Logs/client.log and ends.
 // Started by ServerHost with -AnwServer -AnwPort=N "-abslog=F" it writes engine-style lines to F and
 // rewrites ANWESEND_UE/Saved/Server/status.json every 2 s until it is closed or killed.

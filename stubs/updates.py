@@ -81,7 +81,7 @@ def game(root, base, channel, version, src, server=""):
             files.append({"path": rel, "size": len(content), "hash": hashlib.sha256(content).hexdigest(), "chunks": refs})
     manifest = json.dumps({"version": version, "created": datetime.datetime.now(datetime.timezone.utc).isoformat(timespec="seconds"),
                            "notes": "Version %s\n- Neue Dateien fuer Kapitel 1\n- Fehler behoben" % version,
-                           "exe": "ANWESEND.exe", "server": server, "files": files, "chunks": chunks}).encode()
+                           "exe": "ANWESEND_UE.exe", "server": server, "files": files, "chunks": chunks}).encode()
     # Entry order and plain headers as the launcher reads them: manifest.sig, manifest.json, then
     # chunks.bin with a 20-byte ZIP64 extra field, so chunk data starts 60 bytes after its header.
     package = os.path.join(root, path, "anwesend-%s.zip" % version)
@@ -119,7 +119,7 @@ def sample(n, out, game_exe):
     pak = bytearray(rnd.randbytes(3 * CHUNK + 4321))
     movie = rnd.randbytes(300000)
     exe = open(game_exe, "rb").read()
-    files = {"ANWESEND.exe": exe, "ANWESEND_UE/Binaries/Win64/ANWESEND_UE.exe": exe,
+    files = {"ANWESEND_UE.exe": exe, "ANWESEND_UE/Binaries/Win64/ANWESEND_UE.exe": exe,
              "ANWESEND_UE/Build.version": ("1.%d.0" % (n - 1)).encode()}
     if n == 1:
         files["ANWESEND_UE/Content/Movies/Intro.bk2"] = movie

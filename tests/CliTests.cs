@@ -63,7 +63,7 @@ namespace Anwesend.Launcher.Tests
             var bytes = File.ReadAllBytes(pak);
             bytes[2500000] ^= 0xFF;
             File.WriteAllBytes(pak, bytes);
-            File.Delete(Path.Combine(dir, "ANWESEND.exe"));
+            File.Delete(Path.Combine(dir, "ANWESEND_UE.exe"));
             var r = stand.Cli("repair", "--dir", dir);
             Assert.Contains("2 Dateien neu", r.Output);
             SameFiles(stand.Release1, dir);

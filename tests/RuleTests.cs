@@ -83,9 +83,9 @@ namespace Anwesend.Launcher.Tests
         {
             var dev = Updater.RemoteManifest("dev");
             var fresh = new Updater(stand.NewDir("game")).Plan(dev, false, CancellationToken.None);
-            // ANWESEND.exe and ANWESEND_UE.exe share their chunk, which is downloaded once.
+            // The start exe and the server exe share their chunk, which is downloaded once.
             Assert.Equal(dev.Total, fresh.RebuildBytes);
-            Assert.Equal(dev.Total - dev.Files.First(f => f.Path == "ANWESEND.exe").Size, fresh.DownloadBytes);
+            Assert.Equal(dev.Total - dev.Files.First(f => f.Path == "ANWESEND_UE.exe").Size, fresh.DownloadBytes);
 
             var dir = stand.Installed();
             var up = new Updater(dir);
