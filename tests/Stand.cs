@@ -57,18 +57,13 @@ namespace Anwesend.Launcher.Tests
         }
 
         /// <summary>Runs the built launcher under Mono with the AttachConsole stand-in, as the README does.</summary>
-        public Process Start(string exe, string xdg, params string[] args)
-        {
-            var psi = new ProcessStartInfo("mono", Args(new[] { exe }.Concat(args).ToArray()))
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
-            psi.EnvironmentVariables["LD_PRELOAD"] = Preload;
-            if (xdg != null) psi.EnvironmentVariables["XDG_DATA_HOME"] = xdg;
-            return Process.Start(psi);
-        }
-
         public (int Code, string Output) Run(string exe, string xdg, params string[] args)
         {
-            using (var p = Start(exe, xdg, args))
+            var psi = new ProcessStartInfo("mono", Args(new[] { exe }.Concat(args).ToArray()))
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.EnvironmentVariables["LD_PRELOAD"] = Preload;
+            if (xdg != null) psi.EnvironmentVariables["XDG_DATA_HOME"] = xdg;
+            using (var p = Process.Start(psi))
             {
                 string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
                 p.WaitForExit();
