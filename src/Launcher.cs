@@ -188,7 +188,7 @@ namespace Anwesend.Launcher
                 if (!p.ProcessName.StartsWith("ANWESEND_UE", StringComparison.OrdinalIgnoreCase)) continue;
                 try
                 {
-                    if (p.MainModule.FileName.StartsWith(Dir, StringComparison.OrdinalIgnoreCase))
+                    if (p.MainModule.FileName.StartsWith(Dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         return true;
                 }
                 catch { return true; } // Im Zweifel: als laufend werten

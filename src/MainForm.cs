@@ -64,7 +64,7 @@ namespace Anwesend.Launcher {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("hero.jpg"))
-                if (s != null) hero = Image.FromStream(s);
+                if (s != null) using (var img = Image.FromStream(s)) hero = new Bitmap(img);
 
             foreach (var t in new[] { txtPort, txtIp, txtJoin }) {
                 t.BorderStyle = BorderStyle.FixedSingle;

@@ -156,7 +156,7 @@ namespace Anwesend.Launcher
                     var si = new ProcessStartInfo(Exe, args) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(Exe) };
                     var p = Process.Start(si);
                     KillWithLauncher.Add(p);
-                    lock (gate) proc = p;
+                    lock (gate) { if (proc != null) proc.Dispose(); proc = p; }
                     started = DateTime.Now;
                     Log("Server gestartet (Port UDP " + Port + ").");
                     Changed();
@@ -199,8 +199,9 @@ namespace Anwesend.Launcher
             nextUpdateCheck = DateTime.Now.AddMinutes(10);
             try
             {
-                // Only update while nobody is playing.
-                if (Read().Players > 0) return;
+                // Only update while the status file is read and shows nobody playing.
+                var st = Read();
+                if (!st.Listening || st.LastError != "" || st.Players > 0) return;
                 var remote = Updater.RemoteManifest(Channel);
                 var up = new Updater(Dir) { Log = Log };
                 var current = up.Installed();

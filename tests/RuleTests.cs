@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -150,6 +151,27 @@ namespace Anwesend.Launcher.Tests
             Assert.True(read.Listening);
             Assert.Equal("4K8QZ1M7TA", read.Code);
             Assert.Equal(new[] { "Mia" }, read.Names);
+        }
+
+        [Fact]
+        public void ServerHostAutoUpdate_WaitsWhileTheStatusFileIsUnreadable()
+        {
+            var log = new StringBuilder();
+            var host = new ServerHost(stand.Installed()) { Channel = "next", Log = s => log.AppendLine(s) };
+            using (var server = Process.Start("sleep", "60"))
+            {
+                typeof(ServerHost).GetField("proc", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(host, server);
+                typeof(ServerHost).GetField("started", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(host, DateTime.Now);
+                var status = Path.Combine(host.Dir, "ANWESEND_UE", "Saved", "Server", "status.json");
+                Directory.CreateDirectory(Path.GetDirectoryName(status));
+                // Caught mid-rewrite while a player is connected.
+                File.WriteAllText(status, "{\"version\":\"1.0.0\",\"code\":\"4K8QZ1M7TA\",\"players\":1,\"chap");
+                typeof(ServerHost).GetMethod("TryAutoUpdate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(host, null);
+                Assert.False(server.HasExited);
+                Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(host.Dir, "ANWESEND_UE", "Build.version")));
+                Assert.DoesNotContain("Neue Version", log.ToString());
+                server.Kill();
+            }
         }
 
         [Fact]
