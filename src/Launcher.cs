@@ -127,20 +127,20 @@ namespace Anwesend.Launcher
 
             // This size field sits 18 bytes into the second header and gives the length of the
             // manifest bytes that start at offset 149; it must be 1 byte to 64 MB.
-            long sigSize = BitConverter.ToUInt32(head, 124);
-            if (sigSize <= 0 || sigSize > 64 << 20) throw new InvalidDataException("Paketkopf ungueltig.");
+            long manifestSize = BitConverter.ToUInt32(head, 124);
+            if (manifestSize <= 0 || manifestSize > 64 << 20) throw new InvalidDataException("Paketkopf ungueltig.");
             var sig = new byte[64];
             Buffer.BlockCopy(head, 42, sig, 0, 64);
 
-            var sigData = Range(url, 149, 149 + sigSize - 1, CancellationToken.None);
+            var manifestJson = Range(url, 149, 149 + manifestSize - 1, CancellationToken.None);
             // The chunk data is taken to start after a fixed 60-byte header. With a size of 1000,
             // the manifest spans 149..1148, this header 1149..1208, and chunk data starts at 1209.
-            var rest = Range(url, 149 + sigSize, 149 + sigSize + 59, CancellationToken.None);
+            var rest = Range(url, 149 + manifestSize, 149 + manifestSize + 59, CancellationToken.None);
             if (BitConverter.ToUInt32(rest, 0) != 0x04034b50 || Encoding.ASCII.GetString(rest, 30, 10) != "chunks.bin")
                 throw new InvalidDataException("Paketdaten fehlen.");
-            long chunksData0 = 149 + sigSize + 60;
+            long chunkDataStart = 149 + manifestSize + 60;
 
-            var m = Manifest.Parse(sigData, sig, url, chunksData0);
+            var m = Manifest.Parse(manifestJson, sig, url, chunkDataStart);
             // The signed manifest must name the same version the channel reported, so an older
             // signed package can't be served as the latest.
             if (m.Version != (string)info["version"])
@@ -400,10 +400,10 @@ namespace Anwesend.Launcher
                 {
                     ct.ThrowIfCancellationRequested();
                     // Files are built in staging, so installed files stay intact until the commit.
-                    var target2 = Paths.Full(Staging, f.Path);
-                    Directory.CreateDirectory(Path.GetDirectoryName(target2));
+                    var stagedFile = Paths.Full(Staging, f.Path);
+                    Directory.CreateDirectory(Path.GetDirectoryName(stagedFile));
                     using (var sha = SHA256.Create())
-                    using (var ws = new FileStream(target2, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20))
+                    using (var ws = new FileStream(stagedFile, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20))
                     {
                         foreach (var i in f.Chunks)
                         {
@@ -451,12 +451,12 @@ namespace Anwesend.Launcher
             }
 
             var src = t.SourceOf(c);
-            var data2 = Range(src.Url, src.DataStart + c.Offset, src.DataStart + c.Offset + c.Size - 1, ct);
-            if (Signing.Sha256Hex(data2, 0, data2.Length) != c.Hash)
+            var fetched = Range(src.Url, src.DataStart + c.Offset, src.DataStart + c.Offset + c.Size - 1, ct);
+            if (Signing.Sha256Hex(fetched, 0, fetched.Length) != c.Hash)
                 throw new InvalidDataException("Pruefsumme eines Datenblocks falsch.");
             // Re-fetched blocks count toward the total that is logged at the end.
-            lock (P) P.Downloaded += data2.Length;
-            return data2;
+            lock (P) P.Downloaded += fetched.Length;
+            return fetched;
         }
 
         // === Journal / Einbau ================================================
@@ -506,14 +506,14 @@ namespace Anwesend.Launcher
                 if (File.Exists(dst)) File.Delete(dst);
             }
 
-            var npath = Path.Combine(Meta, "target.json");
+            var targetFile = Path.Combine(Meta, "target.json");
             // installed.json is replaced only after all moves and deletes, and the journal is
             // removed last. A crash before that repeats the whole recovery.
-            if (File.Exists(npath))
+            if (File.Exists(targetFile))
             {
                 var inst = Path.Combine(Meta, "installed.json");
                 if (File.Exists(inst)) File.Delete(inst);
-                File.Move(npath, inst);
+                File.Move(targetFile, inst);
             }
             File.Delete(JournalPath);
             TryDelete(Staging);

@@ -108,16 +108,16 @@ namespace Anwesend.Launcher {
             // the network checks don't block the UI.
             Shown += (s, e) => {
                 Theme.DarkTitle(this);
-                Layout_();
+                LayoutControls();
                 ui.Start();
                 Task.Run(() => Startup(updated));
             };
 
-            Resize += (s, e) => Layout_();
+            Resize += (s, e) => LayoutControls();
             SetView(View.Play);
         }
 
-        void Layout_() {
+        void LayoutControls() {
             var w = ClientSize.Width; var h = ClientSize.Height;
             const int M = 48;
             tabServer.SetBounds(w - M - 112, 38, 112, 34);
@@ -229,7 +229,7 @@ namespace Anwesend.Launcher {
                     TextRenderer.DrawText(g, string.Join("\n", lines), f, new Rectangle(rLeft.X + 24, rLeft.Y + 104, rLeft.Width - 48, rLeft.Height - 120),
                         Color.FromArgb(225, 220, 208), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
             } else {
-                // This depends on the failure status set in Refresh_ starting with "Keine".
+                // This depends on the failure status set in CheckForUpdates starting with "Keine".
                 using (var f = Theme.F(11f))
                     TextRenderer.DrawText(g, status.StartsWith("Keine") ? "Keine Verbindung zum Update-Server." : "Lade Neuigkeiten …", f,
                         new Point(rLeft.X + 24, rLeft.Y + 52), Theme.Dim);
@@ -373,10 +373,10 @@ namespace Anwesend.Launcher {
                     return;
                 }
             } catch (Exception e) { detail = "Launcher-Update übersprungen: " + Msg(e); }
-            Refresh_(updated ? "Launcher wurde aktualisiert." : null);
+            CheckForUpdates(updated ? "Launcher wurde aktualisiert." : null);
         }
 
-        void Refresh_(string note) {
+        void CheckForUpdates(string note) {
             try {
                 var u = new Updater(Settings.InstallDir);
                 u.RecoverJournal();
@@ -429,7 +429,7 @@ namespace Anwesend.Launcher {
             // keep "Spielen" as a prefix, which also covers "Spielen (offline)", and the exact
             // text "Erneut prüfen". Any other Play-view caption starts an install or update.
             if (btnMain.Text.StartsWith("Spielen")) { Play(null); return; }
-            if (btnMain.Text == "Erneut prüfen") { busy = true; UpdateButtons(); Task.Run(() => { Refresh_(null); busy = false; UpdateButtons(); }); return; }
+            if (btnMain.Text == "Erneut prüfen") { busy = true; UpdateButtons(); Task.Run(() => { CheckForUpdates(null); busy = false; UpdateButtons(); }); return; }
             RunUpdate(false);
         }
 
@@ -455,10 +455,10 @@ namespace Anwesend.Launcher {
                 try {
                     var pl = u.Plan(remote, repair, token);
                     if (!pl.UpToDate) u.Apply(pl, token);
-                    // busy is cleared before Refresh_ so that its UpdateButtons call enables the
+                    // busy is cleared before CheckForUpdates so that its UpdateButtons call enables the
                     // buttons again.
                     progress = 0; busy = false;
-                    Refresh_(repair ? (pl.UpToDate ? "Alle Dateien sind in Ordnung." : "Reparatur abgeschlossen.") : "Version " + remote.Version + " ist installiert.");
+                    CheckForUpdates(repair ? (pl.UpToDate ? "Alle Dateien sind in Ordnung." : "Reparatur abgeschlossen.") : "Version " + remote.Version + " ist installiert.");
                 } catch (Exception e) {
                     progress = 0; busy = false;
                     // The token is only cancelled from OnClosing, so the cancelled message appears
@@ -538,7 +538,7 @@ namespace Anwesend.Launcher {
                 Settings.InstallDir = chosen;
                 Settings.Save();
                 busy = true; UpdateButtons();
-                Task.Run(() => { Refresh_(null); busy = false; UpdateButtons(); });
+                Task.Run(() => { CheckForUpdates(null); busy = false; UpdateButtons(); });
             }
         }
 

@@ -265,7 +265,7 @@ namespace Anwesend.Launcher
                     fs.Position = start;
                     return new StreamReader(fs, Encoding.UTF8).ReadToEnd().Split('\n').Select(l => l.TrimEnd('\r'))
                         .Where(l => l.Contains("ANWESEND") || l.Contains("Error") || l.Contains("listening") || l.Contains("Fatal"))
-                        .Select(l => { int t = l.IndexOf("]["), e2 = l.IndexOf(']', Math.Max(0, t + 2)); return (t > 0 && l.Length > 20 ? l.Substring(12, 8) + "  " : "") + (e2 > 0 ? l.Substring(e2 + 1) : l).Replace("LogTemp: ", "").Replace("Display: ", ""); })
+                        .Select(l => { int t = l.IndexOf("]["), end = l.IndexOf(']', Math.Max(0, t + 2)); return (t > 0 && l.Length > 20 ? l.Substring(12, 8) + "  " : "") + (end > 0 ? l.Substring(end + 1) : l).Replace("LogTemp: ", "").Replace("Display: ", ""); })
                         .Reverse().Take(lines).Reverse().ToArray();
                 }
             }

@@ -12,16 +12,16 @@ namespace Anwesend.Launcher
         public static string Channel = "dev";
         public static string LastJoin = "";
 
-        private static string File_ { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ANWESEND", "launcher.json"); } }
+        private static string FilePath { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ANWESEND", "launcher.json"); } }
 
         public static void Load()
         {
             try
             {
-                if (!File.Exists(File_)) return;
+                if (!File.Exists(FilePath)) return;
                 // Content that is not a JSON object leaves d null; the resulting exception is
                 // swallowed, and values read before any failure stay applied.
-                var d = new JavaScriptSerializer().DeserializeObject(File.ReadAllText(File_)) as Dictionary<string, object>;
+                var d = new JavaScriptSerializer().DeserializeObject(File.ReadAllText(FilePath)) as Dictionary<string, object>;
                 if (d.ContainsKey("installDir")) InstallDir = (string)d["installDir"];
                 // An unknown channel value is ignored and the previous channel stays.
                 if (d.ContainsKey("channel") && new[] { "dev", "beta", "stable" }.Contains((string)d["channel"])) Channel = (string)d["channel"];
@@ -33,8 +33,8 @@ namespace Anwesend.Launcher
 
         public static void Save()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(File_));
-            File.WriteAllText(File_, new JavaScriptSerializer().Serialize(new Dictionary<string, object>
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+            File.WriteAllText(FilePath, new JavaScriptSerializer().Serialize(new Dictionary<string, object>
             {
                 { "installDir", InstallDir }, { "channel", Channel }, { "lastJoin", LastJoin }
             }));
