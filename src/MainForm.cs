@@ -84,7 +84,7 @@ namespace Anwesend.Launcher {
 
             foreach (var c in new[] { chkRestart, chkUpdate }) {
                 c.ForeColor = Theme.Ink;
-                c.BackColor = Color.FromArgb(22, 20, 18);
+                c.BackColor = Theme.Card;
                 c.Font = Theme.F(10f);
                 c.AutoSize = true;
                 c.Checked = true;
@@ -202,7 +202,7 @@ namespace Anwesend.Launcher {
             using (var f = Theme.F(9.5f))
                 TextRenderer.DrawText(g, detail, f, new Rectangle(rFooter.X, rFooter.Y + 38, bar.Width, 22), Theme.Dim, TextFormatFlags.EndEllipsis);
             using (var f = Theme.F(8.5f))
-                TextRenderer.DrawText(g, "Launcher 0.2.3  ·  Kanal " + Settings.Channel, f, new Point(rFooter.X, rFooter.Bottom - 4), Theme.Faint);
+                TextRenderer.DrawText(g, "Launcher " + Config.Version + "  ·  Kanal " + Settings.Channel, f, new Point(rFooter.X, rFooter.Bottom - 4), Theme.Faint);
         }
 
         void Caption(Graphics g, string text, int x, int y) {

@@ -173,13 +173,11 @@ namespace Anwesend.Launcher
                     log("Server-Werkzeuge nach " + serverDir + " geschrieben. Weiter: Install-AnwesendServer.ps1 (als Administrator).");
                     return 0;
                 }
-                // This version string must match the one SelfUpdate compares against and the one
-                // logged after self-update.
-                if (cmd == "version") { log("AnwesendLauncher 0.2.3"); return 0; }
+                if (cmd == "version") { log("AnwesendLauncher " + Config.Version); return 0; }
                 if (cmd == "self-update")
                 {
                     string v = SelfUpdate.Run(log);
-                    log(v == null ? "Launcher 0.2.3 ist aktuell." : "Launcher auf " + v + " aktualisiert (beim naechsten Start aktiv).");
+                    log(v == null ? "Launcher " + Config.Version + " ist aktuell." : "Launcher auf " + v + " aktualisiert (beim naechsten Start aktiv).");
                     return 0;
                 }
                 if (cmd == "export")

@@ -33,9 +33,9 @@ namespace Anwesend.Launcher
             try { foreach (string old in Directory.GetFiles(Path.GetDirectoryName(self), Path.GetFileName(self) + ".old*")) File.Delete(old); }
             catch { }
             var remote = Updater.Latest("launcher", Settings.Channel);
-            // Only a strictly newer version than this build's own, which must match the version
-            // the CLI prints, is installed; a missing release returns null.
-            if (remote == null || Compare((string)remote["version"], "0.2.3") <= 0) return null;
+            // Only a strictly newer version than this build's own is installed; a missing release
+            // returns null.
+            if (remote == null || Compare((string)remote["version"], Config.Version) <= 0) return null;
             var art = (Dictionary<string, object>)remote["artifact"];
             string url = (string)art["url"];
             // Only accept downloads from the update bucket.

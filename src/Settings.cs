@@ -9,7 +9,7 @@ namespace Anwesend.Launcher
     public static class Settings
     {
         public static string InstallDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ANWESEND", "Spiel");
-        public static string Channel = "dev";
+        public static string Channel = Config.DefaultChannel;
         public static string LastJoin = "";
 
         private static string FilePath { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ANWESEND", "launcher.json"); } }
