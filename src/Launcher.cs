@@ -384,7 +384,7 @@ namespace Anwesend.Launcher
             };
             Task.WaitAll(Enumerable.Range(0, 4).Select(_ => Task.Run(worker)).ToArray());
             // Unwraps the first inner exception so callers see the original error type.
-            if (failure != null) throw failure as AggregateException != null ? failure.InnerException : failure;
+            if (failure != null) throw failure is AggregateException ? failure.InnerException : failure;
             Log(string.Format("Heruntergeladen: {0:N0} Bytes in {1} Bereichen", total, ranges.Count));
         }
 
@@ -483,8 +483,7 @@ namespace Anwesend.Launcher
         public void RecoverJournal()
         {
             if (!File.Exists(JournalPath)) return;
-            var j = new JavaScriptSerializer().DeserializeObject(File.ReadAllText(JournalPath));
-            var cmd = (Dictionary<string, object>)j;
+            var cmd = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(JournalPath));
             foreach (string p in (object[])cmd["move"])
             {
                 // Paths come from the journal on disk, so each is checked again before use.

@@ -261,8 +261,7 @@ namespace Anwesend.Launcher
                 using (var fs = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
                     // Only the last 64 KiB are read; the first line may be cut.
-                    long start = Math.Max(0, fs.Length - 65536);
-                    fs.Position = start;
+                    fs.Position = Math.Max(0, fs.Length - 65536);
                     return new StreamReader(fs, Encoding.UTF8).ReadToEnd().Split('\n').Select(l => l.TrimEnd('\r'))
                         .Where(l => l.Contains("ANWESEND") || l.Contains("Error") || l.Contains("listening") || l.Contains("Fatal"))
                         .Select(l => { int t = l.IndexOf("]["), end = l.IndexOf(']', Math.Max(0, t + 2)); return (t > 0 && l.Length > 20 ? l.Substring(12, 8) + "  " : "") + (end > 0 ? l.Substring(end + 1) : l).Replace("LogTemp: ", "").Replace("Display: ", ""); })
